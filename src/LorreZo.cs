@@ -238,7 +238,9 @@ internal static class LorreZo {
             foreach (var required in new[] { "secure_assets/login.html", "secure_assets/unified.html", "secure_assets/session.js", "legacy_assets/web/index.html", "legacy_assets/generator/index.html", "secure_assets/client-schema.js", "secure_assets/people-registry.js", "secure_assets/people-registry.css", "secure_assets/camp-management.js", "secure_assets/camp-management.css", "secure_assets/tag-print.html", "secure_assets/tag-print-local.js", "secure_assets/analytics-local.html", "secure_assets/analytics-local.js" })
                 if (!File.Exists(Path.Combine(Assets, required.Replace('/', Path.DirectorySeparatorChar)))) throw new FileNotFoundException("Не хватает файла интерфейса: " + required);
             if (args.Contains("--smoke-test")) return 0;
-            var userIdentity = WindowsIdentity.GetCurrent().User.Value;
+            // Mono does not implement WindowsIdentity.User, so there the user name stands in for
+            // the SID.
+            string userIdentity; try { userIdentity = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { userIdentity = WindowsIdentity.GetCurrent().Name; }
             byte[] digest;
             using (var sha = SHA256.Create()) digest = sha.ComputeHash(Encoding.UTF8.GetBytes(userIdentity));
             // Each Windows user gets a stable default port in 32000..51999, taken from the first
@@ -630,10 +632,10 @@ internal static class LorreZo {
             updatePrompt.FormClosing += (s, e) => { if (!IsDisposed && !CloseApproved && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; deferUpdate(); } };
             restart.Click += async (s, e) => {
                 if (PreparedUpdate == null && PreparedUiVersion == null) { showUpdate(); return; }
-                bool busy = true;
                 // On the login page, or before the browser exists, there is no work to lose, so
                 // busy stays true only when a check is possible and fails.
-                if (View.CoreWebView2 != null && (View.Source == null || View.Source.AbsolutePath != "/login")) {
+                bool busy = View.CoreWebView2 != null && (View.Source == null || View.Source.AbsolutePath != "/login");
+                if (busy) {
                     // The script result is the JSON text "false" or "true". Any failure leaves
                     // busy as true, so a restart is refused rather than risked.
                     try { var result = await View.CoreWebView2.ExecuteScriptAsync("Boolean(window.ZentanexWorkspace?.dirty()||window.ZentanexMessenger?.dirty()||document.querySelector('dialog[open]')||document.body.classList.contains('server-saving'))"); busy = result != "false"; } catch { }

@@ -1,0 +1,1 @@
+// Placeholder for the camp management script that the server's UI package brings.

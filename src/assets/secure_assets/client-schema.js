@@ -1,0 +1,1 @@
+// Placeholder for the client data schema script that the server's UI package brings.
