@@ -4,8 +4,9 @@
 It serves only what the program and its bundled forms call: health, sign-in, the signed-in user with
 its CSRF token, logout, password change, attachments, contract documents and the update downloads.
 Accounts come from DATA/accounts.json ({"login": "password"}); files from DATA/attachments and
-DATA/download. On its first start it makes a certificate for the three server names beside itself
-and has Mono trust it (cert-sync --user), since the program accepts only a trusted HTTPS server.
+DATA/download. On its first start it makes a certificate for the three server names beside itself,
+and on every start has Mono trust it (cert-sync --user), since the program accepts only a trusted
+HTTPS server.
 """
 import argparse, hashlib, http.server, json, os, secrets, ssl, subprocess, threading
 
@@ -16,11 +17,14 @@ COMPATIBLE = {'ok': True, 'app': 'zentanex-unified', 'api_version': 1}
 
 
 def ensure_certificate():
-    if os.path.exists(CERT) and os.path.exists(KEY):
-        return
-    subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-keyout', KEY, '-out', CERT,
-                    '-subj', '/CN=' + NAMES[0], '-addext', 'subjectAltName=' + ','.join('DNS:' + n for n in NAMES),
-                    '-addext', 'basicConstraints=critical,CA:TRUE'], check=True, capture_output=True)
+    # Each certificate gets its own subject: cert-sync names the stored copy by the subject's hash,
+    # and two certificates under one name would remove each other.
+    if not (os.path.exists(CERT) and os.path.exists(KEY)):
+        subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-keyout', KEY, '-out', CERT,
+                        '-subj', '/CN=%s/OU=stand-in %s' % (NAMES[0], secrets.token_hex(4)), '-addext', 'subjectAltName=' + ','.join('DNS:' + n for n in NAMES),
+                        '-addext', 'basicConstraints=critical,CA:TRUE'], check=True, capture_output=True)
+    # The user's Mono store keeps only the list it was last given, so another checkout's stand-in
+    # may have replaced this one: it is synced on every start (unchanged, it is left as it is).
     subprocess.run(['cert-sync', '--user', CERT], check=True, capture_output=True)
 
 
