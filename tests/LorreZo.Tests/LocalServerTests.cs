@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>The server stand-in and the program against it with --no-browser, each in its own folder.</summary>
@@ -71,6 +73,42 @@ public class LocalServerTests : IClassFixture<LocalServer> {
         var logout = Harness.Post(Port, "/api/logout", "{}", cookie, "X-CSRF-Token: " + csrf + "\r\n");
         Assert.Equal(200, logout.Status); Assert.Contains("Max-Age=0", logout["Set-Cookie"]);
         Assert.Equal(401, Harness.Get(Port, "/api/me", cookie).Status);
+    }
+
+    [Fact]
+    public void SignedInPagesAndTheFilesEachPageLinksAnswer() {
+        var cookie = Harness.SignIn(Port);
+        var csrf = Harness.Field(Harness.Get(Port, "/api/me", cookie).Body, "csrf");
+        foreach (var page in new[] { "/account", "/users", "/admin/" }) {
+            var answer = Harness.Get(Port, page, cookie);
+            Assert.Equal(200, answer.Status); Assert.Contains("<meta name=\"csrf-token\" content=\"" + csrf + "\">", answer.Body);
+        }
+        // The sign-in page's files must load before any session exists.
+        var types = new Dictionary<string, string> { { ".js", "application/javascript" }, { ".css", "text/css" }, { ".svg", "image/svg+xml" }, { ".webmanifest", "application/manifest+json" } };
+        foreach (var page in new[] { Tuple.Create("/login", ""), Tuple.Create("/app", cookie) })
+            foreach (Match link in Regex.Matches(Harness.Get(Port, page.Item1, page.Item2).Body, "(?:src|href)=\"(/secure/[^\"]+)\"")) {
+                var file = Harness.Get(Port, link.Groups[1].Value, page.Item2);
+                Assert.True(file.Status == 200, page.Item1 + " links " + link.Groups[1].Value + ": " + file.Status);
+                Assert.Equal(types[Path.GetExtension(link.Groups[1].Value)], file["Content-Type"]);
+            }
+    }
+
+    [Fact]
+    public void PasswordChangeEndsTheSessionAndNeedsTheCurrentPassword() {
+        // A stand-in of its own, so the other tests keep their account's password.
+        using (var remote = Running.Remote(Harness.NewData()))
+        using (var program = Running.Program(Harness.CopyProgram(remote.Port), Harness.TempFolder(), false)) {
+            var cookie = Harness.SignIn(program.Port);
+            var csrf = "X-CSRF-Token: " + Harness.Field(Harness.Get(program.Port, "/api/me", cookie).Body, "csrf") + "\r\n";
+            var wrong = Harness.Post(program.Port, "/api/password", "{\"current\":\"wrong\",\"new\":\"polosa-2027\"}", cookie, csrf);
+            Assert.Equal(400, wrong.Status); Assert.Contains("Неверный текущий пароль.", wrong.Body); Assert.Equal("", wrong["Set-Cookie"]);
+            Assert.Equal(200, Harness.Get(program.Port, "/api/me", cookie).Status);
+            var changed = Harness.Post(program.Port, "/api/password", "{\"current\":\"" + Harness.Password + "\",\"new\":\"polosa-2027\"}", cookie, csrf);
+            Assert.Equal(200, changed.Status); Assert.Contains("Max-Age=0", changed["Set-Cookie"]);
+            Assert.Equal(401, Harness.Get(program.Port, "/api/me", cookie).Status);
+            Assert.Equal(200, Harness.Post(program.Port, "/api/login", "{\"login\":\"" + Harness.Login + "\",\"password\":\"polosa-2027\"}").Status);
+            Assert.Equal(401, Harness.Post(program.Port, "/api/login", "{\"login\":\"" + Harness.Login + "\",\"password\":\"" + Harness.Password + "\"}").Status);
+        }
     }
 
     [Fact]

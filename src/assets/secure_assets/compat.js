@@ -1,0 +1,1 @@
+// Placeholder for the browser compatibility script that the server's UI package brings.

@@ -1,0 +1,1 @@
+// Placeholder for the workspace bridge script of the signed-in pages that the server's UI package brings.
