@@ -832,10 +832,10 @@ internal static class LorreZo {
                                 || IsLocalNavigation("blob:https://example.org/test")
                                 || IsLocalNavigation("file:///C:/test")) throw new InvalidOperationException("Navigation policy failed");
                             await View.CoreWebView2.ExecuteScriptAsync("(()=>{const link=document.createElement('a');link.href=URL.createObjectURL(new Blob(['ZENTANEX native download'],{type:'text/plain'}));link.download='native-download-proof.txt';document.body.append(link);link.click();link.remove()})()");
-                            // The test blob is exactly 22 bytes ("ZENTANEX native download"), and
+                            // The test blob is exactly 24 bytes ("ZENTANEX native download"), and
                             // the save must finish within 15 seconds.
-                            if ((await Task.WhenAny(DownloadProof.Task, Task.Delay(15000))) != DownloadProof.Task || await DownloadProof.Task != 22) throw new InvalidOperationException("Native download failed");
-                            File.WriteAllText(Path.Combine(InstallDir, "native-download-test.json"), "{\"ok\":true,\"deferred\":true,\"blob_download\":true,\"bytes\":22,\"external_blocked\":true,\"footer_hidden\":true,\"tray_icon\":true}", Encoding.UTF8);
+                            if ((await Task.WhenAny(DownloadProof.Task, Task.Delay(15000))) != DownloadProof.Task || await DownloadProof.Task != 24) throw new InvalidOperationException("Native download failed");
+                            File.WriteAllText(Path.Combine(InstallDir, "native-download-test.json"), "{\"ok\":true,\"deferred\":true,\"blob_download\":true,\"bytes\":24,\"external_blocked\":true,\"footer_hidden\":true,\"tray_icon\":true}", Encoding.UTF8);
                             LoginWindow(false);
                             var desktopBorderless = FormBorderStyle == FormBorderStyle.None;
                             var systemMenuMode = (CreateParams.Style & 0x000F0000) == 0x000F0000;
@@ -889,7 +889,7 @@ internal static class LorreZo {
                 bool unsavedPossible = View.CoreWebView2 == null || (View.Source != null && View.Source.AbsolutePath == "/login");
                 if (unsavedPossible && !UpdateRequested && !UiUpdateRequested) return;
                 // The first close is always cancelled while the async check runs. Close is called
-                // again with CloseApproved set once the user agrees.
+                // again with CloseApproved set once nothing is unsaved or the user agrees.
                 e.Cancel = true; if (CloseChecking) return;
                 CloseChecking = true;
                 bool busy = unsavedPossible;
@@ -919,7 +919,7 @@ internal static class LorreZo {
                         }
                         CloseApproved = true; Close();
                     }
-                } else if (busy && MessageBox.Show(this, "В открытых формах могут оставаться несохранённые изменения. Закрыть программу?\nЕсли сохранение ещё идёт, дождитесь подтверждения.", "Закрытие ПОЛОСЫ", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes) { CloseApproved = true; Close(); }
+                } else if (!busy || MessageBox.Show(this, "В открытых формах могут оставаться несохранённые изменения. Закрыть программу?\nЕсли сохранение ещё идёт, дождитесь подтверждения.", "Закрытие ПОЛОСЫ", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes) { CloseApproved = true; Close(); }
                 CloseChecking = false;
             };
             // The tray icon is hidden before disposal so it does not linger in the notification
@@ -977,10 +977,10 @@ internal static class LorreZo {
                 message.Result = IntPtr.Zero;
                 return;
             }
-            // WM_SYSCOMMAND with SC_RESTORE (0xF120) arriving while not minimized is taken over so
+            // WM_SYSCOMMAND with SC_RESTORE (0xF120) arriving while minimized is taken over so
             // the window returns to LastVisibleState rather than the size Windows recorded. The
             // low four bits of wParam are masked off because Windows uses them internally.
-            if (message.Msg == 0x0112 && (message.WParam.ToInt64() & 0xFFF0) == 0xF120 && WindowState != FormWindowState.Minimized) {
+            if (message.Msg == 0x0112 && (message.WParam.ToInt64() & 0xFFF0) == 0xF120 && WindowState == FormWindowState.Minimized) {
                 WindowState = LastVisibleState;
                 Activate();
                 message.Result = IntPtr.Zero;
