@@ -886,20 +886,20 @@ internal static class LorreZo {
                 if (CloseApproved || args.Contains("--ui-smoke-test")) return;
                 // Before the browser exists, or on the login page, there is nothing unsaved to
                 // check. Closing is then immediate unless an update was requested.
-                bool unsavedPossible = View.CoreWebView2 == null || (View.Source != null && View.Source.AbsolutePath == "/login");
-                if (unsavedPossible && !UpdateRequested && !UiUpdateRequested) return;
+                bool nothingUnsaved = View.CoreWebView2 == null || (View.Source != null && View.Source.AbsolutePath == "/login");
+                if (nothingUnsaved && !UpdateRequested && !UiUpdateRequested) return;
                 // The first close is always cancelled while the async check runs. Close is called
                 // again with CloseApproved set once nothing is unsaved or the user agrees.
                 e.Cancel = true; if (CloseChecking) return;
                 CloseChecking = true;
-                bool busy = unsavedPossible;
+                bool busy = nothingUnsaved;
                 // The check walks same-origin iframes recursively. A frame that throws counts as
                 // dirty.
-                if (!unsavedPossible) try { var result = await View.CoreWebView2.ExecuteScriptAsync("(()=>{const check=w=>{try{return w.__zentanexEdited||w.ZentanexWorkspace?.dirty()||w.ZentanexMessenger?.dirty()||w.document.body.classList.contains('server-saving')||[...w.document.querySelectorAll('iframe')].some(f=>check(f.contentWindow));}catch{return true;}};return check(window);})()"); busy = result != "false"; } catch { }
+                if (!nothingUnsaved) try { var result = await View.CoreWebView2.ExecuteScriptAsync("(()=>{const check=w=>{try{return w.__zentanexEdited||w.ZentanexWorkspace?.dirty()||w.ZentanexMessenger?.dirty()||w.document.body.classList.contains('server-saving')||[...w.document.querySelectorAll('iframe')].some(f=>check(f.contentWindow));}catch{return true;}};return check(window);})()"); busy = result != "false"; } catch { }
                 if (UpdateRequested || UiUpdateRequested) {
                     // The update path uses the stricter check that also treats an open dialog as
                     // busy.
-                    var installBusy = !unsavedPossible; if (installBusy) { try { var result = await View.CoreWebView2.ExecuteScriptAsync("Boolean(window.ZentanexWorkspace?.dirty()||window.ZentanexMessenger?.dirty()||document.querySelector('dialog[open]')||document.body.classList.contains('server-saving'))"); installBusy = result != "false"; } catch { } }
+                    var installBusy = !nothingUnsaved; if (installBusy) { try { var result = await View.CoreWebView2.ExecuteScriptAsync("Boolean(window.ZentanexWorkspace?.dirty()||window.ZentanexMessenger?.dirty()||document.querySelector('dialog[open]')||document.body.classList.contains('server-saving'))"); installBusy = result != "false"; } catch { } }
                     if (installBusy) {
                         UpdateRequested = false; UiUpdateRequested = false; CloseChecking = false;
                         showUpdate(); MessageBox.Show(this, "Сохраните изменения и закройте открытые формы, затем нажмите «Перезапустить». Программа не закрывает незавершённую работу.", "Обновление ПОЛОСЫ", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1068,18 +1068,18 @@ internal static class LorreZo {
             // displayed as 127.
             var interfaceVersion = (ActiveUiVersion ?? "").Split('.').Last(); var target = (state.Target ?? "").Split('.').Last();
             var label = interfaceVersion != "" && interfaceVersion != applicationVersion ? "ПО " + applicationVersion + " · формы " + interfaceVersion : "Версия " + applicationVersion;
-            string state1;
+            string description;
             Color color;
             switch (state.Phase) {
-                case "checking": label += " · проверка"; state1 = "Проверяется наличие обновлений."; color = Color.FromArgb(213, 157, 32); break;
-                case "downloading": label += " · загрузка"; state1 = "Загружается обновление " + state.Target + "."; color = Color.FromArgb(213, 157, 32); break;
-                case "ready": label = "Версия " + applicationVersion + (target != "" ? " → " + target : ""); state1 = "Обновление загружено. Нажмите, чтобы перезапустить программу."; color = Color.FromArgb(193, 48, 48); break;
-                case "current": state1 = "Установлена актуальная версия."; color = Color.FromArgb(22, 128, 69); break;
-                default: state1 = "Не удалось проверить обновления. Нажмите, чтобы повторить."; color = Color.FromArgb(111, 119, 126); break;
+                case "checking": label += " · проверка"; description = "Проверяется наличие обновлений."; color = Color.FromArgb(213, 157, 32); break;
+                case "downloading": label += " · загрузка"; description = "Загружается обновление " + state.Target + "."; color = Color.FromArgb(213, 157, 32); break;
+                case "ready": label = "Версия " + applicationVersion + (target != "" ? " → " + target : ""); description = "Обновление загружено. Нажмите, чтобы перезапустить программу."; color = Color.FromArgb(193, 48, 48); break;
+                case "current": description = "Установлена актуальная версия."; color = Color.FromArgb(22, 128, 69); break;
+                default: description = "Не удалось проверить обновления. Нажмите, чтобы повторить."; color = Color.FromArgb(111, 119, 126); break;
             }
             VersionIndicator.Text = label; VersionIndicator.Tag = state.Phase;
-            VersionIndicator.ToolTipText = "Программа " + AppVersion + "; интерфейс " + LorreZo.ActiveUiVersion + ". " + state1;
-            VersionIndicator.AccessibleName = label + ". " + state1;
+            VersionIndicator.ToolTipText = "Программа " + AppVersion + "; интерфейс " + LorreZo.ActiveUiVersion + ". " + description;
+            VersionIndicator.AccessibleName = label + ". " + description;
             var bitmap = new Bitmap(14, 14);
             using (var graphics = Graphics.FromImage(bitmap)) using (var brush = new SolidBrush(color)) {
                 graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
