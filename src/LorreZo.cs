@@ -441,14 +441,14 @@ internal static class LorreZo {
             var req = (HttpWebRequest)WebRequest.Create(target);
             req.Method = request.Method; req.Proxy = null; req.CookieContainer = session.Cookies; req.AllowAutoRedirect = false; req.Timeout = 60000; req.ReadWriteTimeout = 60000;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-            req.Proxy = null; req.UserAgent = "LorreZo/" + AppVersion;
+            req.UserAgent = "LorreZo/" + AppVersion;
             // Only these two client headers are forwarded, and only when non-empty and no longer
             // than 100 characters. All other browser headers stay local.
             foreach (var name in new[] { "X-Zentanex-Assistance", "X-Zentanex-Client" }) { var value = Header(request.Headers, name); if (value.Length > 0 && value.Length <= 100) req.Headers[name] = value; }
-            var validatorName = "If-None-Match"; var validator = Header(request.Headers, validatorName);
+            var validator = Header(request.Headers, "If-None-Match");
             // If-None-Match is passed only on GET and only without CR/LF. This lets the server
             // answer 304, which Send maps to "Not Modified".
-            if (request.Method == "GET" && validator.Length > 0 && validator.Length <= 200 && validator.IndexOfAny(new[] { '\r', '\n' }) < 0) req.Headers[validatorName] = validator;
+            if (request.Method == "GET" && validator.Length > 0 && validator.Length <= 200 && validator.IndexOfAny(new[] { '\r', '\n' }) < 0) req.Headers["If-None-Match"] = validator;
             if (request.Method == "POST") {
                 req.ContentType = "application/json";
                 // The Origin sent upstream is the server's own authority, not the loopback origin,
@@ -700,8 +700,7 @@ internal static class LorreZo {
             var updateTimer = new System.Windows.Forms.Timer { Interval = 1800000 }; updateTimer.Tick += async (s, e) => { await checkUpdate(false); }; updateTimer.Start();
             Shown += async delegate {
                 Probe("shown");
-                var smokeProfile = args.Contains("--ui-smoke-test") ? Path.Combine(InstallDir, "native-test-profile") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENTANEX-Unified", "embedded-profile");
-                var profile = smokeProfile;
+                var profile = args.Contains("--ui-smoke-test") ? Path.Combine(InstallDir, "native-test-profile") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENTANEX-Unified", "embedded-profile");
                 // The smoke test profile path is replaced here, so that test always uses the qa
                 // profile folder.
                 if (args.Contains("--ui-smoke-test")) profile = Path.Combine(InstallDir, "qa-webview-profile");
